@@ -55,8 +55,9 @@ namespace NekoCopy {
             Clean(root2);
             var src = Path.Combine(root2, "元", "写真");
             var dst = Path.Combine(root2, "先");
-            // 120 + 120 characters plus the folder names push the full destination path past 260.
-            var deep = "深い\\" + new string('あ', 120) + "\\" + new string('い', 120) + ".txt"; // コピー先は260超え
+            // Three levels of 80 characters plus the folder names push the full destination path past
+            // 260, while each name stays under Linux's 255 bytes.
+            var deep = "深い\\" + new string('あ', 80) + "\\" + new string('い', 80) + "\\" + new string('う', 80) + ".txt"; // コピー先は260超え
 
             W(Path.Combine(src, "新.txt"), "new", 5);
             W(Path.Combine(src, "sub\\変更.txt"), "changed!", 5);
@@ -99,6 +100,15 @@ namespace NekoCopy {
             // so cur stays null.
             app.Go(null);
             Check(app.cur == null && app.status.Text.Contains("自分の中"), "自分の中へはことわる");
+            // 先が空・元が空もことわる
+            app.dst.Text = "";
+            app.Go(null);
+            var noDst = app.cur == null && app.status.Text.Contains("先が空");
+            app.srcList.Items.Clear();
+            app.dst.Text = dst;
+            app.Go(null);
+            Check(noDst && app.cur == null && app.status.Text.Contains("元が空"), "先が空・元が空ならことわる");
+            app.AddSrc(new[] { src });
             app.dst.Text = dst;
             Result result = null;
             app.Finished = r => result = r;
@@ -174,6 +184,9 @@ namespace NekoCopy {
             Wait(() => result != null);
             // Overwrite with no verify rewrites all seven files.
             Check(result.Copied == 7 && !result.Canceled, $"続けると最後まで（{result.Copied}）");
+            // 次に開いた画面は、前のコピーの「いつも上書き」「確かめない」を覚えている
+            using (var next = new App(new string[0]))
+                Check(next.conflict.SelectedIndex == (int)Conflict.Overwrite && !next.verify.Checked && next.dst.Text == dst, "設定を次の起動で読み戻す");
 
             // ── このファイルを飛ばす: 1つだけ失敗に残して、続けて最後までやる
             result = null;
@@ -208,6 +221,24 @@ namespace NekoCopy {
             Wait(() => result != null);
             Check(result.Copied == 1 && result.Failed.Count == 0 && app.fails.Items.Count == 0, "失敗だけやり直す: 1件");
 
+            // ── 「飛ばす」: 元が変わっても、先にある物はそのまま
+            W(lockist, "changed again", 0);
+            app.conflict.SelectedIndex = (int)Conflict.Skip;
+            result = null;
+            app.Go(null);
+            Wait(() => result != null);
+            Check(result.Copied == 0 && result.Skipped == 1 && File.ReadAllText(Path.Combine(back, "新.txt")) == "new2", "飛ばす: 先にある物はそのまま");
+
+            // ── 先がまだ無ければ作ってコピーする（ファイル1つは先の直下へ）
+            var made = Path.Combine(root2, "まだ無い先");
+            app.srcList.Items.Clear();
+            app.AddSrc(new[] { lockist });
+            app.dst.Text = made;
+            result = null;
+            app.Go(null);
+            Wait(() => result != null);
+            Check(result.Copied == 1 && File.ReadAllText(Path.Combine(made, "新.txt")) == "changed again", "先が無ければ作ってコピー");
+
             // ── 移動: 元は無くなる
             var movesrc = Path.Combine(root2, "動かす");
             // Files in a subfolder and at the top level, so moving must handle nested folders.
@@ -236,10 +267,13 @@ namespace NekoCopy {
             app.move.Checked = false;
 
             // ── 「送る」: Windows の送るに入れる・外す
+            // WScript.Shell（COM）は Windows にしか無いので、Windows でだけ確かめる
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
             app.ToggleSendTo();
             Check(File.Exists(App.SendToPath), "「送る」に入れる（" + app.status.Text + "）");
             app.ToggleSendTo();
             Check(!File.Exists(App.SendToPath), "「送る」から外す");
+            }
 
             // 1048576 bytes per MB.
             Console.WriteLine($"メモリ {Process.GetCurrentProcess().WorkingSet64 / 1048576} MB");
