@@ -290,7 +290,7 @@ class App : Form
       status.Text = r.Failed.Count>0 ? "うまくいかなかったファイルは下に。原因を直して「失敗だけやり直す」" : "🐾 "+(r.Canceled?"途中までのファイルはそのまま使えます（書きかけは残しません）":"ダブルクリックでコピー先を開けます");
       // The sound and the taskbar flash are only for runs that end on their own, not for ones the
       // user stopped.
-      if (!r.Canceled) { System.Media.SystemSounds.Asterisk.Play(); if (!Focused) FlashWindow(Handle, true); }
+      if (!r.Canceled) { System.Media.SystemSounds.Asterisk.Play(); if (!ContainsFocus) FlashWindow(Handle, true); }
       Trim(); Finished?.Invoke(r);
     }
 

@@ -46,7 +46,7 @@ namespace NekoCopy {
         }
 
         static bool SameBytes(string a, string b) {
-            return File.ReadAllBytes(Logic.Long(a)).SequenceEqual(File.ReadAllBytes(Logic.Long(b)));
+            return File.Exists(Logic.Long(b)) && File.ReadAllBytes(Logic.Long(a)).SequenceEqual(File.ReadAllBytes(Logic.Long(b)));
         }
 
         public static int Run(string[] args) {
@@ -120,13 +120,13 @@ namespace NekoCopy {
             Check(result != null && result.Copied == 5 && result.Same == 1 && result.Skipped == 1 && result.Failed.Count == 0,
                 "コピー5・同じ1・先が新しいので飛ばす1（" + app.info.Text + "）");
             // Math.Max keeps the speed from dividing by zero when the time reads as 0.
-            Console.WriteLine("200MB を確かめ付きで " + t0.ElapsedMilliseconds + " ms（" + Logic.Speed(result.Bytes / Math.Max(0.001, result.Seconds)) + "）");
+            if (result != null) Console.WriteLine("200MB を確かめ付きで " + t0.ElapsedMilliseconds + " ms（" + Logic.Speed(result.Bytes / Math.Max(0.001, result.Seconds)) + "）");
 
             var back = Path.Combine(dst, "写真");
             Check(File.ReadAllText(Path.Combine(back, "sub\\変更.txt")) == "changed!" && File.ReadAllText(Path.Combine(back, "先が新しい.txt")) == "newer dst", "古い物は上書き・先が新しい物は残す");
             Check(SameBytes(Path.Combine(src, "大きい.bin"), Path.Combine(back, "大きい.bin")), "200MB が1バイトも違わない");
             Check(File.GetLastWriteTimeUtc(Path.Combine(back, "新.txt")) == File.GetLastWriteTimeUtc(Path.Combine(src, "新.txt")), "更新日時をそのまま");
-            Check((File.GetAttributes(Path.Combine(back, "読み取り専用.txt")) & FileAttributes.ReadOnly) != 0, "読み取り専用もそのまま");
+            Check(File.Exists(Path.Combine(back, "読み取り専用.txt")) && (File.GetAttributes(Path.Combine(back, "読み取り専用.txt")) & FileAttributes.ReadOnly) != 0, "読み取り専用もそのまま");
             Check(File.Exists(Logic.Long(Path.Combine(back, deep))), "260文字を超える長いパス");
             Check(Directory.Exists(Path.Combine(back, "空のフォルダ")) && Directory.GetLastWriteTime(Path.Combine(back, "空のフォルダ")) == new DateTime(2020, 1, 2, 3, 4, 6), "空のフォルダも作り、フォルダの日時もそのまま");
             Check(!Directory.EnumerateFiles(Logic.Long(dst), "*.nekocopy", SearchOption.AllDirectories).Any(), "仮の名前のファイルは残らない");
