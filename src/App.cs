@@ -71,9 +71,9 @@ class App : Form
     var addD = new Button { Text="＋ フォルダ…", Dock=DockStyle.Top };
     var rem = new Button { Text="外す", Dock=DockStyle.Top };
     var pick = new Button { Text="選ぶ…", Width=64 };
-    var led = new Panel { Dock=DockStyle.Fill, Margin=Padding.Empty };
-    led.Controls.Add(rem); led.Controls.Add(addD); led.Controls.Add(add);
-    top.Controls.Add(caption("元"),0,0); top.Controls.Add(srcList,1,0); top.Controls.Add(led,2,0);
+    var srcButtons = new Panel { Dock=DockStyle.Fill, Margin=Padding.Empty };
+    srcButtons.Controls.Add(rem); srcButtons.Controls.Add(addD); srcButtons.Controls.Add(add);
+    top.Controls.Add(caption("元"),0,0); top.Controls.Add(srcList,1,0); top.Controls.Add(srcButtons,2,0);
     top.Controls.Add(caption("先"),0,1); top.Controls.Add(dst,1,1); top.Controls.Add(pick,2,1);
     var opts = new FlowLayoutPanel { Dock=DockStyle.Fill, WrapContents=false, Margin=Padding.Empty };
     opts.Controls.Add(move); opts.Controls.Add(new Label { Text="同じ名前は", AutoSize=true, Margin=new(0,7,4,0) }); opts.Controls.Add(conflict); opts.Controls.Add(verify);
@@ -217,7 +217,7 @@ class App : Form
           // A move whose sources are all on the target's volume needs no new space, so the
           // free-space check is skipped only in that case; any failure reading the drive simply
           // means no warning.
-          if (!c.O.Move || !srcs.All(s=>Logic.SameVolume(s,target)))
+          if (!c.Options.Move || !srcs.All(s=>Logic.SameVolume(s,target)))
             try { var free=new DriveInfo(Path.GetPathRoot(target)!).AvailableFreeSpace; if (total>free)
                 warn=$"コピー先の空きが足りないかもしれません（要る {Logic.Bytes(total)}・空き {Logic.Bytes(free)}）。同じファイルは飛ばすので、足りることもあります。続けますか？"; } catch(Exception) { }
 
@@ -261,7 +261,7 @@ class App : Form
       else if ((DateTime.UtcNow-moved).TotalSeconds>=30) skip.Visible=true;   // 30 秒進まなかったらスキップボタン
       // The file index is capped at Count because it can run one past the last file once the loop
       // finishes.
-      info.Text = $"{pct}%　{Math.Min(c.Index,c.Count)} / {c.Count} ファイル　{Logic.Bytes(done/c.K)} / {Logic.Bytes(tot/c.K)}　{Logic.Speed(bps)}　{Logic.Eta(done-beganDone, tot-beganDone, elapsed)}\n"
+      info.Text = $"{pct}%　{Math.Min(c.Index,c.Count)} / {c.Count} ファイル　{Logic.Bytes(done/c.Passes)} / {Logic.Bytes(tot/c.Passes)}　{Logic.Speed(bps)}　{Logic.Eta(done-beganDone, tot-beganDone, elapsed)}\n"
         + (c.Phase=="確かめ"?"確かめ中: ":"") + Path.GetFileName(c.Current);
     }
 
@@ -274,7 +274,7 @@ class App : Form
       foreach (var f in r.Failed) { var it = new ListViewItem(new[]{f.Src,f.Error}){Tag=f.Src, ForeColor=Color.Firebrick}; fails.Items.Add(it); }
       retry.Enabled=r.Failed.Count>0;
       bar.Value = r.Canceled ? bar.Value : 1000;   // 途中で止めたら止まった所で止める（どこかを 100% と誤解させない）
-      var verb = (c!=null && c.O.Move) ? "移動" : "コピー";
+      var verb = (c!=null && c.Options.Move) ? "移動" : "コピー";
       var txt = (r.Canceled?"止めました。":r.Full?"コピー先の空きが無くなったので止めました。":"終わりました。")+verb+" "+r.Copied+" 件（"+Logic.Bytes(r.Bytes)+"）";
       if (r.Same>0) txt+="・同じなので飛ばした "+r.Same;
       if (r.Skipped>0) txt+="・飛ばした "+r.Skipped;
@@ -285,7 +285,7 @@ class App : Form
       if (r.Seconds>=1) txt += "　" + (r.Seconds<60 ? (int)r.Seconds+"秒" : (int)(r.Seconds/60)+"分"+(int)(r.Seconds%60)+"秒") + (r.Bytes>0?"（平均 "+Logic.Speed(r.Bytes/r.Seconds)+"）":"");
       // The verified note appears only when verify was on, something was copied and the run was
       // not stopped.
-      if (c!=null && c.O.Verify && r.Copied>0 && !r.Canceled) txt+="　中身も確かめました";
+      if (c!=null && c.Options.Verify && r.Copied>0 && !r.Canceled) txt+="　中身も確かめました";
       info.Text=txt;
       status.Text = r.Failed.Count>0 ? "うまくいかなかったファイルは下に。原因を直して「失敗だけやり直す」" : "🐾 "+(r.Canceled?"途中までのファイルはそのまま使えます（書きかけは残しません）":"ダブルクリックでコピー先を開けます");
       // The sound and the taskbar flash are only for runs that end on their own, not for ones the

@@ -17,18 +17,18 @@ class Result { public bool Canceled, Full; public int Copied, Same, Skipped, Ren
 
 class Copier
 {
-    public readonly Opt O;
+    public readonly Opt Options;
     public readonly ManualResetEventSlim Gate = new(true);
     public readonly CancellationTokenSource Cts = new();
     public long Done, Total;
     public volatile bool SkipNow;
     public int Index, Count;
     /// <summary>With Verify the read-back counts in Done and Total too.</summary>
-    public int K => O.Verify ? 2 : 1;
+    public int Passes => Options.Verify ? 2 : 1;
     public string Phase = "", Current = "";
     private readonly byte[] buf = new byte[1 << 20];
 
-    public Copier(Opt o) { O=o; }
+    public Copier(Opt o) { Options=o; }
 
     /// <summary>A file goes to target\name, a folder whole with its folders, empty ones too. What can't be read goes into fall.</summary>
     public static List<Item> Plan(List<string> srcs, string target, List<Item> fall) {
@@ -48,12 +48,12 @@ class Copier
     public Result Run(List<Item> items, List<Item> fall, string target) {
       var r=new Result(); var sw=Stopwatch.StartNew(); r.Failed.AddRange(fall);
       var dirs=items.Where(x=>x.Dir).ToList(); var files=items.Where(x=>!x.Dir && !x.Done).ToList();
-      Count=files.Count; Total=files.Sum(x=>x.Size)*K;
+      Count=files.Count; Total=files.Sum(x=>x.Size)*Passes;
       foreach (var d in dirs) try { Directory.CreateDirectory(Logic.Long(d.Dst)); } catch(Exception ex) { Fail(r,d,Logic.Why(ex.HResult,ex.Message)); }
       for (Index=1; Index<=Count && !Cts.IsCancellationRequested && !r.Full; Index++) {
         var x=files[Index-1]; Current=x.Src; var start=Interlocked.Read(ref Done);
         for (var tries=0;;tries++) {
-          try { One(x, r, O.Move && Logic.SameVolume(x.Src,target)); }
+          try { One(x, r, Options.Move && Logic.SameVolume(x.Src,target)); }
           // 使用中: 1秒後・3秒後にもう一度。待つ間に止められたら諦める
           catch(IOException ex) when ((ex.HResult & 0xFFFF) is 32 or 33 && tries<2) { Interlocked.Exchange(ref Done,start); if (Cts.Token.WaitHandle.WaitOne(tries==0?1000:3000)) break; continue; }
           catch(OperationCanceledException) when (Cts.IsCancellationRequested) { }
@@ -61,12 +61,12 @@ class Copier
           catch(Exception ex) { Fail(r,x,Logic.Why(ex.HResult,ex.Message)); r.Full=(ex.HResult & 0xFFFF) is 39 or 112; }
           break;
         }
-        x.Done=true; Interlocked.Exchange(ref Done, start+x.Size*K);
+        x.Done=true; Interlocked.Exchange(ref Done, start+x.Size*Passes);
       }
       // フォルダの日時は中身を書いた後に、深い方から。移動なら空になった元フォルダを片付ける
       foreach (var d in dirs.OrderByDescending(x=>x.Dst.Length)) try {
           Directory.SetLastWriteTimeUtc(Logic.Long(d.Dst), d.Time);
-          if (O.Move) Directory.Delete(Logic.Long(d.Src));
+          if (Options.Move) Directory.Delete(Logic.Long(d.Src));
         } catch(Exception) { } // 空でない元は残す
       r.Canceled=Cts.IsCancellationRequested; r.Seconds=sw.Elapsed.TotalSeconds; return r;
     }
@@ -74,9 +74,9 @@ class Copier
 
     /// <summary>Decides by Opt.Conflict: equal size and write times within 2 s are Same (FAT keeps 2-second times), except with Overwrite.</summary>
     Act Decide(FileInfo src, string dst) {
-      var d=new FileInfo(Logic.Long(dst)); if (!d.Exists || O.Conflict==Conflict.Overwrite) return Act.Copy;
+      var d=new FileInfo(Logic.Long(dst)); if (!d.Exists || Options.Conflict==Conflict.Overwrite) return Act.Copy;
       if (d.Length==src.Length && Math.Abs((d.LastWriteTimeUtc-src.LastWriteTimeUtc).TotalSeconds)<=2) return Act.Same;
-      return O.Conflict switch { Conflict.Newer => d.LastWriteTimeUtc>src.LastWriteTimeUtc ? Act.Skip : Act.Copy, Conflict.Skip => Act.Skip, _ => Act.Rename };
+      return Options.Conflict switch { Conflict.Newer => d.LastWriteTimeUtc>src.LastWriteTimeUtc ? Act.Skip : Act.Copy, Conflict.Skip => Act.Skip, _ => Act.Rename };
     }
     static string Free(string p) { for (var i=2;;i++) { var q=Path.Combine(Path.GetDirectoryName(p)!, $"{Path.GetFileNameWithoutExtension(p)} ({i}){Path.GetExtension(p)}"); if (!File.Exists(Logic.Long(q))) return q; } }
 
@@ -93,14 +93,14 @@ class Copier
           using (var md5=MD5.Create()) {
             using (var i=new FileStream(src.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var o=new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None)) Pump(i, o, md5);
-            if (O.Verify) { Phase="確かめ"; using var back=MD5.Create(); using (var v=File.OpenRead(tmp)) Pump(v, null, back);
+            if (Options.Verify) { Phase="確かめ"; using var back=MD5.Create(); using (var v=File.OpenRead(tmp)) Pump(v, null, back);
               if (!back.Hash.SequenceEqual(md5.Hash)) throw new IOException("書いた中身が元と違います（MD5）"); }
           }
           File.SetLastWriteTimeUtc(tmp, src.LastWriteTimeUtc); File.SetCreationTimeUtc(tmp, src.CreationTimeUtc);
           Put(tmp, to);
         } finally { try { File.Delete(tmp); } catch(Exception) { } } // 書きかけは残さない
         File.SetAttributes(Logic.Long(to), src.Attributes); r.Bytes+=src.Length;
-        if (O.Move) { File.SetAttributes(src.FullName, FileAttributes.Normal); src.Delete(); }
+        if (Options.Move) { File.SetAttributes(src.FullName, FileAttributes.Normal); src.Delete(); }
       }
       r.Copied++; if (act==Act.Rename) r.Renamed++;
     }

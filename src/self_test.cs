@@ -16,7 +16,7 @@ namespace NekoCopy {
         static int ng;
         static void Check(bool c, string what) { Console.WriteLine((c ? "OK " : "NG ") + what); if (!c) ng++; }
 
-        static void W(string p, string text, int minutesAgo) {
+        static void Write(string p, string text, int minutesAgo) {
             p = Logic.Long(p);
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             File.WriteAllText(p, text);
@@ -51,34 +51,34 @@ namespace NekoCopy {
 
         public static int Run(string[] args) {
             var sw = Stopwatch.StartNew();
-            var root2 = Path.Combine(args[1], "nekocopy_test");
-            Clean(root2);
-            var src = Path.Combine(root2, "元", "写真");
-            var dst = Path.Combine(root2, "先");
+            var root = Path.Combine(args[1], "nekocopy_test");
+            Clean(root);
+            var src = Path.Combine(root, "元", "写真");
+            var dst = Path.Combine(root, "先");
             // Three levels of 80 characters plus the folder names push the full destination path past
             // 260, while each name stays under Linux's 255 bytes.
             var deep = "深い\\" + new string('あ', 80) + "\\" + new string('い', 80) + "\\" + new string('う', 80) + ".txt"; // コピー先は260超え
 
-            W(Path.Combine(src, "新.txt"), "new", 5);
-            W(Path.Combine(src, "sub\\変更.txt"), "changed!", 5);
-            W(Path.Combine(src, "同じ.txt"), "same", 60);
-            W(Path.Combine(src, "先が新しい.txt"), "old src", 120);
-            W(Path.Combine(src, deep), "long", 5);
+            Write(Path.Combine(src, "新.txt"), "new", 5);
+            Write(Path.Combine(src, "sub\\変更.txt"), "changed!", 5);
+            Write(Path.Combine(src, "同じ.txt"), "same", 60);
+            Write(Path.Combine(src, "先が新しい.txt"), "old src", 120);
+            Write(Path.Combine(src, deep), "long", 5);
             Directory.CreateDirectory(Path.Combine(src, "空のフォルダ"));
             Directory.SetLastWriteTime(Path.Combine(src, "空のフォルダ"), new DateTime(2020, 1, 2, 3, 4, 6)); // フォルダの日時もそのまま写す
-            W(Path.Combine(src, "読み取り専用.txt"), "ro", 5);
+            Write(Path.Combine(src, "読み取り専用.txt"), "ro", 5);
             File.SetAttributes(Path.Combine(src, "読み取り専用.txt"), FileAttributes.ReadOnly);
             Big(Path.Combine(src, "大きい.bin"), 200); // 確かめ付きでも時間が見える大きさ
 
-            W(Path.Combine(dst, "写真\\sub\\変更.txt"), "old", 120);
-            W(Path.Combine(dst, "写真\\同じ.txt"), "same", 60);
-            W(Path.Combine(dst, "写真\\先が新しい.txt"), "newer dst", 5);
+            Write(Path.Combine(dst, "写真\\sub\\変更.txt"), "old", 120);
+            Write(Path.Combine(dst, "写真\\同じ.txt"), "same", 60);
+            Write(Path.Combine(dst, "写真\\先が新しい.txt"), "newer dst", 5);
             // The copy gets exactly the source's write time and the same text, so size and time
             // match and the run counts it as "same".
             File.SetLastWriteTime(Path.Combine(dst, "写真\\同じ.txt"), File.GetLastWriteTime(Path.Combine(src, "同じ.txt")));
 
-            App.ConfPath = Path.Combine(root2, "conf.txt");
-            App.SendToPath = Path.Combine(root2, "SendTo", "ネココピー.lnk");
+            App.ConfPath = Path.Combine(root, "conf.txt");
+            App.SendToPath = Path.Combine(root, "SendTo", "ネココピー.lnk");
             Directory.CreateDirectory(Path.GetDirectoryName(App.SendToPath));
 
             sw.Restart();
@@ -141,7 +141,7 @@ namespace NekoCopy {
             Check(result.Copied == 0 && result.Same == 6 && result.Skipped == 1, $"もう一度: 全部「同じ」で飛ばす（{result.Same}）");
 
             // ── 変えてもう一度。「両方残す」では元の名前を変えず、別の名前で作る
-            W(Path.Combine(src, "新.txt"), "new2", 1);
+            Write(Path.Combine(src, "新.txt"), "new2", 1);
             app.conflict.SelectedIndex = (int)Conflict.Rename;
             result = null;
             app.Go(null);
@@ -202,11 +202,11 @@ namespace NekoCopy {
             // ── 別のアプリが使っている: 1秒後・3秒後にもう一度試して、それでも使えないので失敗
             app.conflict.SelectedIndex = (int)Conflict.Overwrite;
             result = null;
-            var lockist = Path.Combine(src, "新.txt");
+            var locked = Path.Combine(src, "新.txt");
             var t = Stopwatch.StartNew();
             // FileShare.None holds the file locked for the whole run. The lock is released only
             // after the result comes in.
-            using (var holder = new FileStream(lockist, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {
+            using (var holder = new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {
                 app.Go(null);
                 Wait(() => result != null);
             }
@@ -222,7 +222,7 @@ namespace NekoCopy {
             Check(result.Copied == 1 && result.Failed.Count == 0 && app.fails.Items.Count == 0, "失敗だけやり直す: 1件");
 
             // ── 「飛ばす」: 元が変わっても、先にある物はそのまま
-            W(lockist, "changed again", 0);
+            Write(locked, "changed again", 0);
             app.conflict.SelectedIndex = (int)Conflict.Skip;
             result = null;
             app.Go(null);
@@ -230,9 +230,9 @@ namespace NekoCopy {
             Check(result.Copied == 0 && result.Skipped == 1 && File.ReadAllText(Path.Combine(back, "新.txt")) == "new2", "飛ばす: 先にある物はそのまま");
 
             // ── 先がまだ無ければ作ってコピーする（ファイル1つは先の直下へ）
-            var made = Path.Combine(root2, "まだ無い先");
+            var made = Path.Combine(root, "まだ無い先");
             app.srcList.Items.Clear();
-            app.AddSrc(new[] { lockist });
+            app.AddSrc(new[] { locked });
             app.dst.Text = made;
             result = null;
             app.Go(null);
@@ -240,11 +240,11 @@ namespace NekoCopy {
             Check(result.Copied == 1 && File.ReadAllText(Path.Combine(made, "新.txt")) == "changed again", "先が無ければ作ってコピー");
 
             // ── 移動: 元は無くなる
-            var movesrc = Path.Combine(root2, "動かす");
+            var movesrc = Path.Combine(root, "動かす");
             // Files in a subfolder and at the top level, so moving must handle nested folders.
-            W(Path.Combine(movesrc, "a\\1.txt"), "1", 5);
-            W(Path.Combine(movesrc, "2.txt"), "2", 5);
-            var movedst = Path.Combine(root2, "移動先");
+            Write(Path.Combine(movesrc, "a\\1.txt"), "1", 5);
+            Write(Path.Combine(movesrc, "2.txt"), "2", 5);
+            var movedst = Path.Combine(root, "移動先");
             Directory.CreateDirectory(movedst);
             app.srcList.Items.Clear();
             app.AddSrc(new[] { movesrc });
@@ -257,7 +257,7 @@ namespace NekoCopy {
             // After a move the source folder itself must be gone, not just its files.
             Check(result.Copied == 2 && !Directory.Exists(movesrc) && File.ReadAllText(Path.Combine(movedst, "動かす\\a\\1.txt")) == "1", $"移動: 元は無くなり先に（{t0.ElapsedMilliseconds} ms）");
             // もう一度（新しいのだけ足す）: 1件コピー・元フォルダは空なので片付ける
-            W(Path.Combine(movesrc, "a\\3.txt"), "3", 5);
+            Write(Path.Combine(movesrc, "a\\3.txt"), "3", 5);
             result = null;
             app.Go(null);
             Wait(() => result != null);
@@ -303,7 +303,7 @@ namespace NekoCopy {
             // Confirm is set to false so closing does not stop for a question.
             app.Confirm = false;
             app.Close();
-            Clean(root2);
+            Clean(root);
             Console.WriteLine(ng == 0 ? "ALL OK" : "NG " + ng);
             return ng;
         }
