@@ -26,7 +26,7 @@ class App : Form
     private const uint ES_CONTINUOUS = 0x80000000u, ES_SYSTEM_REQUIRED = 0x00000001u;
 
     /// <summary>Release freed heap pages back to the OS.</summary>
-    public static void Trim() { try { GC.Collect(); SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); } catch (Exception) { } }
+    public static void Trim() { try { GC.Collect(); SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); } catch (Exception) { } }
     public readonly ListBox srcList = new() { Dock = DockStyle.Fill, IntegralHeight = false, SelectionMode = SelectionMode.MultiExtended, HorizontalScrollbar = true };
     public readonly ComboBox dst = new() { Dock=DockStyle.Fill }, conflict = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width=270 };
     public readonly CheckBox move = new() { Text="移動する（元は消す）", AutoSize=true, Margin=new(0,6,12,0) },
@@ -112,7 +112,7 @@ class App : Form
     dst.TextChanged += (_,_) => Ready();
     start.Click += (_,_) => Go(null);
     pause.Click += (_,_) => { if (cur==null) return; if (cur.Gate.IsSet) { cur.Gate.Reset(); pause.Text="▶ 続ける"; }
-      else { cur.Gate.Set(); pause.Text="⏸ 一時停止"; began=DateTime.UtcNow; beganDone=(long)Interlocked.Read(ref cur.Done); } };
+      else { cur.Gate.Set(); pause.Text="⏸ 一時停止"; began=DateTime.UtcNow; beganDone=Interlocked.Read(ref cur.Done); } };
     // Cancel alone would leave a paused worker waiting on Gate forever, so the gate is opened as
     // well to let it wake and see the cancellation.
     stop.Click += (_,_) => { if (cur==null) return; cur.Cts.Cancel(); cur.Gate.Set(); };
@@ -154,7 +154,7 @@ class App : Form
     /// Paths are de-duplicated without regard to case, matching how Windows treats file names.
     /// </summary>
     public void AddSrc(IEnumerable<string> paths) { foreach (var p in paths) if (!srcList.Items.Cast<string>().Contains(p,StringComparer.OrdinalIgnoreCase)) srcList.Items.Add(p); Ready(); }
-    void Drop(string[] ps, System.Drawing.Point at) { if (ps==null || ps.Length==0) return;
+    void Drop(string[] ps, Point at) { if (ps==null || ps.Length==0) return;
       // folder dropped on the destination box → put it there
       var dr = dst.RectangleToScreen(dst.ClientRectangle); dr.Inflate(0,6);
       // A single folder dropped within 6 pixels above or below the destination box becomes the
@@ -246,7 +246,7 @@ class App : Form
     void Progress(Copier? c) { if (c==null) return;
       // Total is clamped to at least 1 so an empty job does not divide by zero. The bar runs
       // 0–1000, so 250 of 1000 bytes gives 250 on the bar and 25%.
-      long done=(long)Interlocked.Read(ref c.Done), tot=Math.Max(1,c.Total);
+      long done=Interlocked.Read(ref c.Done), tot=Math.Max(1,c.Total);
       bar.Value=(int)Math.Min(1000L, done*1000L/tot);
       var pct=(int)(done*100L/tot);
       Text=pct+"% ネココピー";
@@ -271,7 +271,7 @@ class App : Form
       // started.
       tick.Stop(); var c=cur; cur=null; Busy(false); SetThreadExecutionState(ES_CONTINUOUS);
       Text="ネココピー"; last=r; lastFailed=r.Failed;
-      foreach (var f in r.Failed) { var it = new ListViewItem(new[]{f.Src,f.Error}){Tag=f.Src, ForeColor=Color.Firebrick}; fails.Items.Add(it); }
+      foreach (var f in r.Failed) fails.Items.Add(new ListViewItem(new[]{f.Src,f.Error}){Tag=f.Src, ForeColor=Color.Firebrick});
       retry.Enabled=r.Failed.Count>0;
       bar.Value = r.Canceled ? bar.Value : 1000;   // 途中で止めたら止まった所で止める（どこかを 100% と誤解させない）
       var verb = (c!=null && c.Options.Move) ? "移動" : "コピー";
@@ -290,7 +290,7 @@ class App : Form
       status.Text = r.Failed.Count>0 ? "うまくいかなかったファイルは下に。原因を直して「失敗だけやり直す」" : "🐾 "+(r.Canceled?"途中までのファイルはそのまま使えます（書きかけは残しません）":"ダブルクリックでコピー先を開けます");
       // The sound and the taskbar flash are only for runs that end on their own, not for ones the
       // user stopped.
-      if (!r.Canceled) { System.Media.SystemSounds.Asterisk.Play(); if (!ContainsFocus) FlashWindow(Handle, true); }
+      if (!r.Canceled) { SystemSounds.Asterisk.Play(); if (!ContainsFocus) FlashWindow(Handle, true); }
       Trim(); Finished?.Invoke(r);
     }
 
