@@ -247,7 +247,7 @@ class App : Form
       // Total is clamped to at least 1 so an empty job does not divide by zero. The bar runs
       // 0–1000, so 250 of 1000 bytes gives 250 on the bar and 25%.
       long done=Interlocked.Read(ref c.Done), tot=Math.Max(1,c.Total);
-      bar.Value=(int)Math.Min(1000L, done*1000L/tot);
+      bar.Value=(int)Math.Min(bar.Maximum, done*bar.Maximum/tot);
       var pct=(int)(done*100L/tot);
       Text=pct+"% ネココピー";
       var elapsed=(DateTime.UtcNow-began).TotalSeconds;
@@ -273,7 +273,7 @@ class App : Form
       Text="ネココピー"; last=r; lastFailed=r.Failed;
       foreach (var f in r.Failed) fails.Items.Add(new ListViewItem(new[]{f.Src,f.Error}){Tag=f.Src, ForeColor=Color.Firebrick});
       retry.Enabled=r.Failed.Count>0;
-      bar.Value = r.Canceled ? bar.Value : 1000;   // 途中で止めたら止まった所で止める（どこかを 100% と誤解させない）
+      bar.Value = r.Canceled ? bar.Value : bar.Maximum;   // 途中で止めたら止まった所で止める（どこかを 100% と誤解させない）
       var verb = (c!=null && c.Options.Move) ? "移動" : "コピー";
       var txt = (r.Canceled?"止めました。":r.Full?"コピー先の空きが無くなったので止めました。":"終わりました。")+verb+" "+r.Copied+" 件（"+Logic.Bytes(r.Bytes)+"）";
       if (r.Same>0) txt+="・同じなので飛ばした "+r.Same;

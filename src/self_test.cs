@@ -92,7 +92,7 @@ namespace NekoCopy {
             app.Show();
             Application.DoEvents();
             Console.WriteLine("起動まで " + sw.ElapsedMilliseconds + " ms");
-            Check(app.srcList.Items.Count == 1 && app.conflict.SelectedIndex == 0 && app.verify.Checked, "起動の引数（送る）が元に入る・既定は「新しい時だけ」「確かめる」");
+            Check(app.srcList.Items.Count == 1 && app.conflict.SelectedIndex == (int)Conflict.Newer && app.verify.Checked, "起動の引数（送る）が元に入る・既定は「新しい時だけ」「確かめる」");
 
             // ── 自分の中へはことわる
             app.dst.Text = Path.Combine(src, "中");
